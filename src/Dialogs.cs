@@ -37,7 +37,7 @@ namespace QualeTor
             };
         }
 
-        static Label Para(string text, Color color, Font font, int width)
+        internal static Label Para(string text, Color color, Font font, int width)
         {
             var l = new Label
             {
@@ -57,7 +57,7 @@ namespace QualeTor
             t.Controls.Add(c, 0, t.RowCount - 1);
         }
 
-        static Button DialogButton(string text, Color back)
+        internal static Button DialogButton(string text, Color back)
         {
             var b = new Button
             {
@@ -406,7 +406,7 @@ namespace QualeTor
         }
 
         // -- nút nhỏ / hàng nút -----------------------------------------
-        static Button Secondary(string text)
+        internal static Button Secondary(string text)
         {
             var b = DialogButton(text, Theme.Card);
             b.FlatAppearance.BorderSize = 1; b.FlatAppearance.BorderColor = Theme.Border;
@@ -414,7 +414,7 @@ namespace QualeTor
             return b;
         }
 
-        static FlowLayoutPanel ButtonRow(params Button[] buttons)
+        internal static FlowLayoutPanel ButtonRow(params Button[] buttons)
         {
             var p = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0) };
             foreach (Button b in buttons)

@@ -62,7 +62,7 @@ namespace QualeTor
         /// <summary>
         /// Levels outside 0–2 are shown as the bare number.
         /// </summary>
-        static string AspmName(int v) { switch (v) { case 0: return L.T("Tắt", "Off"); case 1: return L.T("Tiết kiệm vừa", "Moderate"); case 2: return L.T("Tiết kiệm tối đa", "Maximum"); default: return v.ToString(CultureInfo.InvariantCulture); } }
+        internal static string AspmName(int v) { switch (v) { case 0: return L.T("Tắt", "Off"); case 1: return L.T("Tiết kiệm vừa", "Moderate"); case 2: return L.T("Tiết kiệm tối đa", "Maximum"); default: return v.ToString(CultureInfo.InvariantCulture); } }
     }
 
     class Target
