@@ -22,7 +22,7 @@ namespace QualeTor
     class MainForm : Form
     {
         const string Key = @"Software\QualeTorValorant";
-        static readonly Color[] CauseColors = { Theme.Bad, Theme.Warn, Theme.Donate };
+        static readonly Color[] CauseColors = { Theme.Bad, Theme.Warn, Theme.Accent };
 
         readonly Options opt;
         readonly NotifyIcon tray;

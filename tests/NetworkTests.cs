@@ -1,0 +1,31 @@
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using Xunit;
+
+namespace QualeTor.Tests
+{
+    public class NetworkTests
+    {
+        [Fact]
+        public void PingAndTcpConnectAnswerOnLoopbackAndTcpGivesNullWhenRefused()
+        {
+            using (var ping = new Ping()) Assert.NotNull(Core.PingMs(ping, IPAddress.Loopback, 1000));
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            Assert.NotNull(Core.TcpMs(IPAddress.Loopback, 1000, port));
+            l.Stop();
+            Assert.Null(Core.TcpMs(IPAddress.Loopback, 1000, port));
+        }
+
+        [Fact]
+        public void GameServerThatAnswersPingIsMeasuredDirectlyWithNoIspHopOnLoopback()
+        {
+            ServerTarget t = ServerTarget.Game(IPAddress.Loopback);
+            Assert.True(t.IsGame && !t.Tcp && !t.ViaHop);
+            Assert.Equal(IPAddress.Loopback, t.Ip);
+            Assert.Null(Core.FindIspHop(IPAddress.Loopback, null));
+        }
+    }
+}
