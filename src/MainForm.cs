@@ -142,6 +142,7 @@ namespace QualeTor
             Controls.AddRange(new Control[] { overview, chartPage, gameBar, header });
             tabOverview.Click += delegate { ShowPage(true, tabOverview, tabChart); };
             tabChart.Click += delegate { ShowPage(false, tabOverview, tabChart); };
+            if (o.Simulate > 0) ShowPage(false, tabOverview, tabChart);   // --simulate là một phiên game trên trang Biểu đồ
 
             // -- khay
             var menu = new ContextMenuStrip();
