@@ -265,7 +265,11 @@ namespace QualeTor
             try { if (IsHandleCreated && !IsDisposed) BeginInvoke(a); } catch { }
         }
 
-        static void Background(ThreadStart work) { new Thread(work) { IsBackground = true }.Start(); }
+        /// <summary>Việc chặn (mạng, công cụ Windows) chạy nền; lỗi hiện ở dòng trạng thái thay vì đóng app.</summary>
+        void Background(ThreadStart work)
+        {
+            new Thread(() => { try { work(); } catch (Exception e) { Ui(() => Busy(false, e.Message)); } }) { IsBackground = true }.Start();
+        }
 
         // ===== --preview =====
 
