@@ -40,7 +40,7 @@ namespace QualeTor
             return ip == null ? null : new ServerTarget { Name = r[0], Ip = ip, Tcp = true };
         }
 
-        static bool IsPublic(IPAddress ip)
+        internal static bool IsPublic(IPAddress ip)
         {
             // IPv6 is never public here because exactly 4 bytes are required.
             byte[] b = ip.GetAddressBytes();
