@@ -20,6 +20,19 @@ namespace QualeTor.Tests
         }
 
         [Fact]
+        public void BeforeAfterMeasuresByTcpConnectToPort443NotByEcho()
+        {
+            var t = new Target { Name = "lo", Ip = IPAddress.Loopback };
+            var l = new TcpListener(IPAddress.Loopback, 443);
+            l.Start();
+            Stat s = Core.Measure(t);
+            l.Stop();
+            Assert.True(s.Lost == 0 && s.Total == Config.Samples && s.Min <= s.Median && s.Median <= s.Max);
+            s = Core.Measure(t);   // loopback still answers echo, but nothing listens on 443
+            Assert.Equal(s.Total, s.Lost);
+        }
+
+        [Fact]
         public void GameServerThatAnswersPingIsMeasuredDirectlyWithNoIspHopOnLoopback()
         {
             ServerTarget t = ServerTarget.Game(IPAddress.Loopback);
