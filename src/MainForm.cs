@@ -100,7 +100,7 @@ namespace QualeTor
             // -- trang Tổng quan
             overview = new Panel { Dock = DockStyle.Fill, AutoScroll = true, Padding = new Padding(16, 8, 16, 8) };
             var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Location = new Point(16, 8) };
-            body.Controls.Add(Dialogs.Para(L.T("Chẩn đoán", "Diagnosis"), Theme.Text, new Font("Segoe UI", 13F, FontStyle.Bold), 900));
+            body.Controls.Add(Dialogs.Para(L.T("Sửa vĩnh viễn", "Permanent fixes"), Theme.Text, new Font("Segoe UI", 13F, FontStyle.Bold), 900));
             findings = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, WrapContents = false, Margin = new Padding(0) };
             findings.Controls.Add(Dialogs.Para(L.T("Đang chẩn đoán…", "Diagnosing…"), Theme.Muted, null, 900));
             fixBtn = Dialogs.DialogButton(L.T("Hạ Ping", "Fix ping"), Theme.Accent);

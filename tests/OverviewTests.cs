@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -73,6 +74,37 @@ namespace QualeTor.Tests
             using (var p = Registry.LocalMachine.OpenSubKey(Power)) Assert.Equal(1, p.GetValue("HiberbootEnabled"));
             RestoreItem left = Assert.Single(Core.Diagnose().Restore);
             Assert.True(left.Kind == 1 && left.FromBackup);
+        }
+
+        [Fact]
+        public void DiagnosesOnTwoThreadsAtOnceListWhatOneAloneLists()
+        {
+            const string Nic = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}\0007";
+            Lab.Reset();
+            Lab.Write("powercfg/active", Scheme);
+            Lab.Write("powercfg/" + Scheme + ".ac", "2");
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\QualeTorValorant\Backup", false);
+            NetInfo net = Core.Net();
+            string id = net == null ? "none" : net.Name;
+            using (var drv = Registry.LocalMachine.CreateSubKey(Nic))
+            using (var bk = Registry.CurrentUser.CreateSubKey(@"Software\QualeTorValorant\Backup"))
+            {
+                drv.SetValue("NetCfgInstanceId", id); drv.SetValue("EnableGreenEthernet", "0"); drv.SetValue("WolShutdownLinkSpeed", "2");
+                bk.SetValue("Nic " + id + " EnableGreenEthernet", "1"); bk.SetValue("Nic " + id + " WolShutdownLinkSpeed", "0");
+            }
+            try
+            {
+                int want = Core.Diagnose().Restore.Count;
+                for (int i = 0; i < 20; i++)
+                {
+                    var counts = new int[2];
+                    var threads = Enumerable.Range(0, 2).Select(j => new Thread(() => { try { counts[j] = Core.Diagnose().Restore.Count; } catch { counts[j] = -1; } })).ToList();
+                    threads.ForEach(t => t.Start());
+                    threads.ForEach(t => t.Join());
+                    Assert.Equal(new[] { want, want }, counts);
+                }
+            }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(Nic, false); }
         }
 
         [Fact]
