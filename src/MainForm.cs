@@ -52,6 +52,7 @@ namespace QualeTor
         volatile GameSession session;
         volatile bool renew;         // luồng đo tạo phiên mới ở vòng kế
         volatile int region;
+        volatile ServerTarget gameServer;   // máy chủ game của phiên: mục cuối của picker
         bool picking;
 
         public MainForm(Options o)
@@ -526,8 +527,9 @@ namespace QualeTor
 
         void PickRegion()
         {
-            if (picking || picker.SelectedIndex >= Config.Regions.Length) return;
+            if (picking) return;
             int i = picker.SelectedIndex;
+            if (i >= Config.Regions.Length) { GameSession gs = session; if (gs != null) gs.SetTarget(gameServer); chartNote.Text = ""; return; }
             Background(delegate
             {
                 ServerTarget t = ServerTarget.Region(i);
@@ -568,7 +570,7 @@ namespace QualeTor
             if (ip == null) return;
             ServerTarget t = ServerTarget.Game(ip);
             if (t == null) { Note(L.F(L.T("Máy chủ game {0} không trả lời; vẫn đo khu vực.", "The game server {0} does not answer; still measuring the region."), ip)); return; }
-            s.SetTarget(t);
+            s.SetTarget(gameServer = t);
             Ui(delegate { ResetPicker(t); chartNote.Text = ""; });
         }
 
