@@ -437,7 +437,7 @@ namespace QualeTor
                             RunningGame g = GameList.Running();
                             // Nhiều game cùng chạy: --game chọn game có tiến trình đó.
                             if (g != null && opt.ChartGame != null)
-                                g = GameList.RunningAll().FirstOrDefault(x => x.Def.Procs.Any(p => string.Equals(p, opt.ChartGame, StringComparison.OrdinalIgnoreCase))) ?? g;
+                                g = GameList.RunningAll().FirstOrDefault(x => GameList.FindByProc(new[] { x.Def }, opt.ChartGame) != null) ?? g;
                             if (g != null) GameOn(g);
                         }
                         else if (!GameList.IsRunning(game)) GameOff();
