@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
+using System.Threading;
 
 namespace QualeTor
 {
@@ -90,10 +91,10 @@ namespace QualeTor
         public Sample Tick()
         {
             // The switch is applied only here, on the thread that fills the windows.
-            ServerTarget nt = pending;
+            // Taken and cleared in one step, so a SetTarget made meanwhile waits for the next Tick.
+            ServerTarget nt = Interlocked.Exchange(ref pending, null);
             if (nt != null)
             {
-                pending = null;
                 ServerTarget old = target;
                 target = nt;
                 // Only the server window is reset; the modem and ISP links are unchanged.
