@@ -499,7 +499,8 @@ namespace QualeTor
                     if (renew || s == null)
                     {
                         renew = false;
-                        if (s != null && sg != null) { string a = Advice(s, sg); Ui(() => advice.Text = a); }
+                        // sg == game: GameOn đặt game trước renew, nên phiên này đã là của game đó, game chưa hết
+                        if (s != null && sg != null && sg != game) { string a = Advice(s, sg); Ui(() => advice.Text = a); }
                         sg = game;
                         ServerTarget t = ServerTarget.Region(region);
                         NetInfo net = Core.Net();
