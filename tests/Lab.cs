@@ -29,7 +29,10 @@ namespace QualeTor.Tests
             string exe = Path.Combine(Path.GetTempPath(), "qualetor-tests-" + name, name);
             Directory.CreateDirectory(Path.GetDirectoryName(exe));
             File.Copy("/bin/sleep", exe, true);
-            return Process.Start(exe, "60");
+            Process p = Process.Start(exe, "60");
+            // Start returns before the child has exec'd; until then /proc/PID/exe names the test host.
+            while (!p.HasExited && !File.ReadAllText("/proc/" + p.Id + "/cmdline").StartsWith(exe)) System.Threading.Thread.Sleep(5);
+            return p;
         }
 
         /// <summary>The state letter of /proc/PID/stat (T = stopped).</summary>
