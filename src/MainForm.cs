@@ -496,11 +496,11 @@ namespace QualeTor
                 var sw = Stopwatch.StartNew();
                 try
                 {
-                    if (renew || s == null)
+                    // sg == game: GameOn đặt game trước renew, nên phiên hiện tại đã là của game đó
+                    if (s == null || renew && sg != game)
                     {
                         renew = false;
-                        // sg == game: GameOn đặt game trước renew, nên phiên này đã là của game đó, game chưa hết
-                        if (s != null && sg != null && sg != game) { string a = Advice(s, sg); Ui(() => advice.Text = a); }
+                        if (s != null && sg != null) { string a = Advice(s, sg); Ui(() => advice.Text = a); }
                         sg = game;
                         ServerTarget t = ServerTarget.Region(region);
                         NetInfo net = Core.Net();

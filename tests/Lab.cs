@@ -30,7 +30,7 @@ namespace QualeTor.Tests
             Directory.CreateDirectory(Path.GetDirectoryName(exe));
             File.Copy("/bin/sleep", exe, true);
             Process p = Process.Start(exe, "60");
-            // Start returns before the child has exec'd; until then /proc/PID/exe names the test host.
+            // Start returns before the child has exec'd; until then /proc/PID/cmdline is the test host's.
             while (!p.HasExited && !File.ReadAllText("/proc/" + p.Id + "/cmdline").StartsWith(exe)) System.Threading.Thread.Sleep(5);
             return p;
         }
