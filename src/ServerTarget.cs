@@ -76,8 +76,7 @@ namespace QualeTor
                 for (int i = 0; i < 3; i++)
                 {
                     if (Core.PingMs(ping, server, 800) == null) continue;
-                    ServerTarget t = new ServerTarget { Name = server.ToString(), Ip = server, Server = server, IsGame = true };
-                    return t;
+                    return new ServerTarget { Name = server.ToString(), Ip = server, Server = server, IsGame = true };
                 }
             }
 
@@ -86,8 +85,7 @@ namespace QualeTor
             foreach (int port in tcpPorts)
             {
                 if (Core.TcpMs(server, 1000, port) == null) continue;
-                ServerTarget t = new ServerTarget { Name = server.ToString(), Ip = server, Server = server, IsGame = true, Tcp = true, Port = port };
-                return t;
+                return new ServerTarget { Name = server.ToString(), Ip = server, Server = server, IsGame = true, Tcp = true, Port = port };
             }
 
             // All 24 TTLs are probed at once, each with its own Ping, since one Ping instance
@@ -139,8 +137,7 @@ namespace QualeTor
                     if (m.Value < ispRtt.Value + 10) return null;  // quá gần nhà mạng, không đại diện máy chủ
                     // Ip is the hop that gets pinged. Server stays the game server so names show
                     // the real server.
-                    ServerTarget t = new ServerTarget { Name = server.ToString(), Ip = h, Server = server, IsGame = true, ViaHop = true };
-                    return t;
+                    return new ServerTarget { Name = server.ToString(), Ip = h, Server = server, IsGame = true, ViaHop = true };
                 }
             }
             finally
