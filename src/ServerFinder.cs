@@ -145,8 +145,8 @@ namespace QualeTor
             {
                 // Offsets follow the x64 EVENT_RECORD layout. Supported guarantees a 64-bit
                 // process.
-                int opcode = (ushort)Marshal.ReadInt16(rec, 40);      // EventDescriptor.Id
-                if (opcode != 42 && opcode != 43) return;             // UDP IPv4 gửi / nhận
+                int eventId = (ushort)Marshal.ReadInt16(rec, 40);     // EventDescriptor.Id
+                if (eventId != 42 && eventId != 43) return;           // UDP IPv4 gửi / nhận
                 if ((ushort)Marshal.ReadInt16(rec, 86) < 20) return;  // UserDataLength quá ngắn
 
                 IntPtr data = Marshal.ReadIntPtr(rec, 96);            // UserData
