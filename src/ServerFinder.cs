@@ -225,7 +225,7 @@ namespace QualeTor
                     Marshal.WriteIntPtr(logfile, 8, namePtr);                       // LoggerName
                     // EVENT_RECORD | REAL_TIME mode. The event-record flag makes the callback
                     // receive the EVENT_RECORD that OnRecord parses.
-                    Marshal.WriteInt32(logfile, 28, (int)0x10000100);               // ProcessTraceMode realtime
+                    Marshal.WriteInt32(logfile, 28, 0x10000100);                    // ProcessTraceMode realtime
                     Marshal.WriteIntPtr(logfile, 416 + 8, Marshal.GetFunctionPointerForDelegate(callback));
 
                     th = OpenTraceW(logfile);
@@ -281,7 +281,7 @@ namespace QualeTor
 
             // Totals are per IP across all pids. Example: {pid 100 → A: 30, pid 200 → A: 20, pid
             // 100 → B: 40} picks A (50 beats 40) with owner pid 100.
-            var best = counts.GroupBy(kv => (uint)(kv.Key)).Select(g => new
+            var best = counts.GroupBy(kv => (uint)kv.Key).Select(g => new
                 {
                     Remote = g.Key,                  // ip nằm ở 32 bit thấp
                     Total = g.Sum(x => x.Value),
@@ -291,7 +291,7 @@ namespace QualeTor
             // A 10000 ms capture needs at least 50 packets.
             if (best.Total < ms / 200) return null;  // dưới 5 gói mỗi giây: không đủ chứng cứ
             ownerPid = best.Pid;
-            return new IPAddress((long)best.Remote);  // đã là network order
+            return new IPAddress(best.Remote);  // đã là network order
         }
     }
 }
