@@ -120,18 +120,18 @@ namespace QualeTor
             Total++;
             // Medians are taken before this tick is pushed, so a spike sample never raises its own
             // baseline.
-            double? cm = Median(winSrv), cmo = Median(winModem), isp = Median(winIsp);
-            s.Baseline = cm;
+            double? bSrv = Median(winSrv), bModem = Median(winModem), bIsp = Median(winIsp);
+            s.Baseline = bSrv;
 
             // giật = mất mẫu, hoặc cao hơn trung vị quá max(15 ms, 40%)
             bool det = false;
             // With a median of 50 the limit is max(15, 20) = 20, so a spike is above 70 ms. With a
             // median of 20 it is 15, so above 35 ms.
-            double threshold = Math.Max(15, (cm ?? 0) * 0.4);
+            double threshold = Math.Max(15, (bSrv ?? 0) * 0.4);
             // Needs 10 server samples first; losses during warm-up are not spikes.
-            if (tgt != null && winSrv.Count >= 10 && cm != null)
+            if (tgt != null && winSrv.Count >= 10 && bSrv != null)
                 if (s.Srv == null) det = true;
-                else if (s.Srv.Value > cm.Value + threshold) det = true;
+                else if (s.Srv.Value > bSrv.Value + threshold) det = true;
 
             // Spike and lost samples are included, so p90 and loss reflect what the player saw.
             if (tgt != null) { SrvTotal++; if (s.Srv != null) AllSrv.Add(s.Srv.Value); else SrvLost++; }
@@ -142,7 +142,7 @@ namespace QualeTor
                 // A spike is counted and classified once, at its first sample. It ends only after
                 // 3 normal ticks in a row, so one or two good ticks inside a bad run do not start
                 // a new spike.
-                if (!inSpike) { inSpike = true; s.NewSpikeCause = Classify(s, cmo, isp); Spikes[s.NewSpikeCause]++; }
+                if (!inSpike) { inSpike = true; s.NewSpikeCause = Classify(s, bModem, bIsp); Spikes[s.NewSpikeCause]++; }
             }
             else if (inSpike && ++normalStreak >= 3)
                 inSpike = false;
