@@ -311,7 +311,7 @@ namespace QualeTor
             string[][] rows = {
                 new[] { L.T("Ngân hàng", "Bank"), "VietinBank" },
                 new[] { L.T("Chủ tài khoản", "Account name"), "NGUYEN VAN AN" },
-                new[] { L.T("Số tài khoản", "Account number"), "000000000000" },
+                new[] { L.T("Số tài khoản", "Account number"), DonateInfo.Account },
             };
             for (int i = 0; i < rows.Length; i++)
             {
@@ -330,10 +330,9 @@ namespace QualeTor
                 Margin = new Padding(8, 0, 0, 0),
             };
             copy.FlatAppearance.BorderColor = Theme.Border;
-            // The copied text must match the account-number row above; keep the two literals in
-            // step. Clipboard.SetText throws if another process holds the clipboard; the label
-            // then stays "Copy".
-            copy.Click += delegate { try { Clipboard.SetText("000000000000"); copy.Text = L.T("Đã chép!", "Copied!"); } catch { } };
+            // The copied text is the account-number row above. Clipboard.SetText throws if another
+            // process holds the clipboard; the label then stays "Copy".
+            copy.Click += delegate { try { Clipboard.SetText(DonateInfo.Account); copy.Text = L.T("Đã chép!", "Copied!"); } catch { } };
             // Column 2, row 2 puts the button beside the account-number row (index 2). Reordering
             // rows means moving this too.
             grid.Controls.Add(copy, 2, 2);
